@@ -107,7 +107,7 @@ namespace Calvario.ZNetSceneNullGuard
 
                 // If the runtime type has no Remove method, the stale entries stay and nothing is
                 // logged.
-                var remove = instances.GetType().GetMethod("Remove");
+                var remove = instances.GetType().GetMethod("Remove", new[] { staleKeys[0].GetType() });
                 if (remove == null)
                 {
                     return;

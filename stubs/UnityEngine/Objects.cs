@@ -10,7 +10,7 @@ namespace UnityEngine
     {
         private bool m_destroyed;
 
-        public string name { get; set; }
+        public virtual string name { get; set; }
 
         public static void Destroy(Object obj)
         {
@@ -234,6 +234,12 @@ namespace UnityEngine
         public Transform transform
         {
             get { return m_gameObject.transform; }
+        }
+
+        public override string name
+        {
+            get { return m_gameObject.name; }
+            set { m_gameObject.name = value; }
         }
 
         public T GetComponent<T>()
