@@ -68,13 +68,22 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void CompassPointsToTheRecalledWeaponUntilItIsBack()
+        /// <summary>
+        /// The local player's weapon recalled 40 m away, after one frame.
+        /// </summary>
+        private ItemDrop RecallOfLocalPlayer(out Player player)
         {
-            Player player = Make<Player>(Thrown - new Vector3(40f, 0f, 0f));
+            player = Make<Player>(Thrown - new Vector3(40f, 0f, 0f));
             Player.m_localPlayer = player;
             ItemDrop weapon = Recall(player, Thrown);
             Frames(1, 0.001f);
+            return weapon;
+        }
+
+        [Fact]
+        public void CompassPointsToTheRecalledWeaponUntilItIsBack()
+        {
+            ItemDrop weapon = RecallOfLocalPlayer(out Player player);
             Assert.Contains(Hint, Drawn());
             Assert.Contains("40 m", Drawn());
             Frames(50, 0.02f);
@@ -88,10 +97,7 @@ namespace Tests
         [Fact]
         public void VanishedWeaponShowsItsLastKnownSpotUntilTheTimeout()
         {
-            Player player = Make<Player>(Thrown - new Vector3(40f, 0f, 0f));
-            Player.m_localPlayer = player;
-            ItemDrop weapon = Recall(player, Thrown);
-            Frames(1, 0.001f);
+            ItemDrop weapon = RecallOfLocalPlayer(out _);
             ZNetScene.instance.Destroy(weapon.gameObject);
             Frames(10, 0.02f);
             Assert.Contains(Hint + " · LAST KNOWN", Drawn());

@@ -87,7 +87,6 @@ namespace EpicLoot
     [HarmonyPatch(typeof(Ragdoll), nameof(Ragdoll.SpawnLoot))]
     public static class Ragdoll_SpawnLoot_Patch
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Postfix(Vector3 center)
         {
             var item = new ItemDrop.ItemData();
