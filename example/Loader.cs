@@ -15,7 +15,7 @@ namespace Example
     /// </summary>
     public static class Loader
     {
-        public static readonly string[] Partners = { "EpicLoot", "CreatureManager", "NoVikingLeftBehind", "CharacterProgressionMod" };
+        private static readonly string[] Partners = { "EpicLoot", "CreatureManager", "NoVikingLeftBehind", "CharacterProgressionMod" };
 
         public static GameObject Load()
         {
