@@ -155,14 +155,7 @@ namespace UnityEngine
 
         public T GetComponent<T>()
         {
-            foreach (Component component in m_components)
-            {
-                if (component is T found && component)
-                {
-                    return found;
-                }
-            }
-            return default;
+            return (T)(object)GetComponent(typeof(T));
         }
 
         public Component GetComponent(Type type)
