@@ -83,10 +83,16 @@ namespace Tests
             Assert.Equal(window.parent.childCount - 1, window.GetSiblingIndex());
         }
 
-        [Fact]
-        public void ShowingAndRebuildingAgainAddsNoSecondComponents()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ShowingAndRebuildingAgainAddsNoSecondComponents(bool withoutScrollRect)
         {
             RuneUI ui = RuneWindow(3);
+            if (withoutScrollRect)
+            {
+                Object.Destroy(ui.EnchantList.GetComponentInParent<ScrollRect>());
+            }
             ui.enabled = false;
             ui.enabled = true;
             ui.UpdateDisplayAvailableOverwriteEnchantments();
@@ -105,11 +111,17 @@ namespace Tests
             return (viewport.GetComponent<Scroller>(), ui.EnchantList.GetComponentInParent<ScrollRect>().verticalScrollbar);
         }
 
-        [Fact]
-        public void LongRuneListScrollsWithBarAndWheel()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void LongRuneListScrollsWithBarAndWheel(bool fixedHeightList)
         {
             RuneUI ui = RuneWindow(12);
-            Frames(1, 0.02f);
+            if (fixedHeightList)
+            {
+                Object.Destroy(ui.EnchantList.GetComponent<ContentSizeFitter>());
+            }
+            Frames(3, 0.02f);
             (Scroller scroller, Scrollbar bar) = ScrollParts(ui);
             Assert.True(bar.gameObject.activeSelf && bar.interactable);
             Assert.Equal(300f / (480f + 36f), bar.size, 4);

@@ -19,6 +19,7 @@ namespace Calvario.EpicLootRuneUiFix
             public Scrollbar Bar;
             private RectTransform _viewport;
             private float _topY;
+            private float _grownHeight;
             private bool _initialized;
 
             private void Awake()
@@ -44,9 +45,16 @@ namespace Calvario.EpicLootRuneUiFix
                     Bounds childrenBounds = RectTransformUtility.CalculateRelativeRectTransformBounds(Content);
                     childrenHeight = childrenBounds.size.y;
                 }
+                // The content's own rect counts in its height and in its child bounds. Once this
+                // scroller has grown it, that rect holds the padding already, which is taken off again.
+                float ownHeight = Mathf.Max(Content.rect.height, childrenHeight);
+                if (Mathf.Abs(ownHeight - _grownHeight) < 0.5f)
+                {
+                    ownHeight -= TopRevealPadding;
+                }
                 // The largest of the three measures is used because layout groups, fixed sizes and
                 // loose children each report only some of the rows.
-                float intrinsicHeight = Mathf.Max(Content.rect.height, Mathf.Max(preferredHeight, childrenHeight));
+                float intrinsicHeight = Mathf.Max(ownHeight, preferredHeight);
                 // This height is never less than the viewport, so the bar size below never divides
                 // by less than 1. For example, intrinsic 400 and viewport 300 give 436, a
                 // maxScroll of 136 and a bar size of about 0.69.
@@ -57,6 +65,7 @@ namespace Calvario.EpicLootRuneUiFix
                 if (totalRuneHeight > Content.rect.height + 0.5f)
                 {
                     Content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, totalRuneHeight);
+                    _grownHeight = totalRuneHeight;
                 }
 
                 if (!_initialized)
@@ -281,7 +290,9 @@ namespace Calvario.EpicLootRuneUiFix
             // empty space never reach the scroller on it.
             viewportImage.raycastTarget = true;
 
-            Scrollbar bar = scrollRect != null ? scrollRect.verticalScrollbar : null;
+            ManualRuneListScroller manual = viewport.GetComponent<ManualRuneListScroller>();
+            // Without a ScrollRect to hold it, the bar made by an earlier call is found on the scroller.
+            Scrollbar bar = scrollRect != null ? scrollRect.verticalScrollbar : (manual != null ? manual.Bar : null);
             if (bar == null)
             {
                 const string barName = "CalvarioVerticalScrollbar";
@@ -332,7 +343,6 @@ namespace Calvario.EpicLootRuneUiFix
                 scrollRect.enabled = false;
             }
 
-            ManualRuneListScroller manual = viewport.GetComponent<ManualRuneListScroller>();
             if (manual == null)
             {
                 manual = viewport.gameObject.AddComponent<ManualRuneListScroller>();

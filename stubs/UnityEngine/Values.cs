@@ -167,6 +167,11 @@ namespace UnityEngine
 
     public static class Mathf
     {
+        public static float Abs(float value)
+        {
+            return Math.Abs(value);
+        }
+
         public static float Max(float a, float b)
         {
             return Math.Max(a, b);
