@@ -45,10 +45,10 @@ namespace Calvario.SecondLifeCooldownHUD
 
         private static Type FindType(string fullName)
         {
-            foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
-                var t = a.GetType(fullName, false);
-                if (t != null) return t;
+                var type = assembly.GetType(fullName, false);
+                if (type != null) return type;
             }
             return null;
         }
